@@ -30,7 +30,7 @@ namespace Ita.Wamp
         public Session(WampEncoding encoding, List<IHandlerInstance> handlers)
             : base(encoding)
         {
-            // Stored by reference, which is why clearing it on close reaches beyond this session.
+            // Stored by reference; closing the session drops this reference, not the list.
             this.RegisteredHandlers = handlers;
         }
 
@@ -92,9 +92,9 @@ namespace Ita.Wamp
 
         public override void CloseSession(string reason)
         {
-            // Clears the list shared with the factory and every other session created from it, not
-            // only this session's view.
-            this.RegisteredHandlers.Clear();
+            // The list is shared with the factory and every other session created from it, so only
+            // this session's view of it is emptied.
+            this.RegisteredHandlers = new List<IHandlerInstance>();
             this.SubscribedTopics.Clear();
         }
 

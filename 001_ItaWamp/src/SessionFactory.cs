@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Intel.Ita;
 using Ita.Wamp.Attributes;
 using Ita.Wamp.Exceptions;

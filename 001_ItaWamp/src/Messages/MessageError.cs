@@ -38,15 +38,15 @@ namespace Ita.Wamp.Messages
             if (wampMessage.Arguments == null || wampMessage.Arguments.Length <= (int) ArgumentIndex.Error)
                 throw new InvalidMessageException("Error message is missing required arguments.");
 
-            // Update the message type correct error type
+            // Update the error type to the type of the request that failed
             if (Enum.IsDefined(typeof (WampMessageType), (int) wampMessage.Arguments[(int) ArgumentIndex.MessageType]))
             {
-                this.MessageType = (WampMessageType)(int)wampMessage.Arguments[(int)ArgumentIndex.MessageType];
+                this.ErrorType = (WampMessageType)(int)wampMessage.Arguments[(int)ArgumentIndex.MessageType];
             }
             else
             {
                 // Set it to be unknown message type instead
-                this.MessageType = WampMessageType.Unknown;
+                this.ErrorType = WampMessageType.Unknown;
             }
 
             this.RequestId = (ulong) wampMessage.Arguments[(int) ArgumentIndex.RequestId];

@@ -1,0 +1,11 @@
+using System;
+
+namespace Ita.Wamp.Exceptions
+{
+    public class HandlerAlreadyRegisteredException : SystemException
+    {
+        public HandlerAlreadyRegisteredException(string message) : base(message)
+        {
+        }
+    }
+}

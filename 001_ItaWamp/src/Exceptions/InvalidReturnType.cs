@@ -1,0 +1,11 @@
+using System;
+
+namespace Ita.Wamp.Exceptions
+{
+    public class InvalidReturnType : SystemException
+    {
+        public InvalidReturnType(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Ita.Wamp.Exceptions
+{
+    public class MethodSignatureMismatchException : SystemException
+    {
+        public MethodSignatureMismatchException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Ita.Wamp.HandlerInstance
+{
+    public enum HandlerTypes
+    {
+        Call,
+        Subscribe,
+        Unsubscribe
+    }
+}
