@@ -167,12 +167,12 @@ namespace Ita.Wamp
             }
 
             // We have a handler, invoke it and return the result
-            var result = handler.Method.Invoke(handler.Instance, new object[] {call});
+            var result = handler.Method.Invoke(handler.Instance, HandlerArguments(handler, call));
 
             // Do we have a valid response
             var response = result as MessageResult;
-            // Registration only accepts methods returning MessageResult, but the result is also
-            // checked for MessageError so either kind can be sent back.
+            // Registration accepts methods returning MessageResult or MessageError, so either kind
+            // can be sent back.
             if (response == null)
             {
                 // Invalid response, return an error?
@@ -275,7 +275,7 @@ namespace Ita.Wamp
             };
 
             // Any custom subscribed info could be invoked here
-            handler.Method.Invoke(handler.Instance, new object[] {subscribedInfo});
+            handler.Method.Invoke(handler.Instance, HandlerArguments(handler, subscribedInfo));
         }
 
         /// <summary>
@@ -296,7 +296,7 @@ namespace Ita.Wamp
                 // Check the topic handler is registered
                 if (handler != null)
                 {
-                    handler.Method.Invoke(handler.Instance, new object[] {unsubscribe.SubscriptionId});
+                    handler.Method.Invoke(handler.Instance, HandlerArguments(handler, unsubscribe.SubscriptionId));
                 }
 
                 this.SubscribedTopics.Remove(unsubscribe.SubscriptionId);
@@ -314,6 +314,17 @@ namespace Ita.Wamp
                     Details = new Dictionary<string, Newtonsoft.Json.Linq.JToken> {{"message", string.Format("Subscription not found: {0}", unsubscribe.SubscriptionId)}}
                 });
             }
+        }
+
+        /// <summary>
+        /// Handlers may have optional parameters after the first; those are passed as Type.Missing
+        /// so that they take their default values.
+        /// </summary>
+        private static object[] HandlerArguments(IHandlerInstance handler, object first)
+        {
+            var arguments = Enumerable.Repeat(Type.Missing, handler.Method.GetParameters().Length).ToArray();
+            arguments[0] = first;
+            return arguments;
         }
 
         public delegate void SendEventDelegate(MessageEvent message);

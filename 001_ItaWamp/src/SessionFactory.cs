@@ -71,12 +71,12 @@ namespace Ita.Wamp
                         );
                 }
 
-                // We should be returning a MessageResult type
-                if (method.ReturnType != typeof (MessageResult))
+                // We should be returning a MessageResult or MessageError type
+                if (method.ReturnType != typeof (MessageResult) && method.ReturnType != typeof (MessageError))
                 {
                     throw new MethodReturnTypeMismatchException(
                         string.Format(
-                            "{0} Call Handler method must have a return type of MessageResult.",
+                            "{0} Call Handler method must have a return type of MessageResult or MessageError.",
                             method.Name
                             )
                         );
