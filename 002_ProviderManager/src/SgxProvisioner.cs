@@ -39,7 +39,7 @@ namespace ProviderManager
 
         private readonly string m_RestEndPoint;
         private bool m_IsBusyProvisioning;
-        private static string SGX_PROVIDER_ENDPOINT = "https://api.provisioning.example/cloudservice/v2/providers";
+        private static string SGX_PROVIDER_ENDPOINT = System.Configuration.ConfigurationManager.AppSettings["SgxProviderEndpoint"] ?? "https://api.provisioning.example/cloudservice/v2/providers";
         private static readonly ILog m_Log = LogManager.GetLogger(typeof(SgxProvisioner));
 
         const int SGX_BLOB_EXPIRATION_THRESHOLD_DAYS = 30;
