@@ -26,20 +26,7 @@ namespace Ita.Wamp.Messages
         internal override WampMessage<object> CreateWampMessage()
         {
             var args = new List<object>() {this.SubscriptionId, this.PublicationId};
-            if (this.Details != null)
-            {
-                args.Add(this.Details);
-            }
-            else
-            {
-                args.Add(new JObject());
-            }
-            // Positional arguments are added whenever keyword arguments are present, so the
-            // keyword arguments always come after them.
-            if ((this.Arguments != null && this.Arguments.Count > 0) || (this.ArgumentsKw != null && this.ArgumentsKw.Count > 0))
-                args.Add(this.Arguments);
-            if (this.ArgumentsKw != null && this.ArgumentsKw.Count > 0)
-                args.Add(this.ArgumentsKw);
+            AddPayload(args, this.Details, this.Arguments, this.ArgumentsKw);
 
             return new WampMessage<object>
             {
