@@ -83,6 +83,43 @@ namespace ProviderManager.Tests
             }
         }
 
+        /// <summary>
+        /// An issuer certificate near expiry is provisioned again only on the weekday that the
+        /// device info picks, and not when the blob file was written that day.
+        /// </summary>
+        [Fact]
+        public void IssuerCertificateNearExpiryIsProvisionedAgainOnItsWeekday()
+        {
+            using (var run = new ProvisioningRun())
+            {
+                run.StartBackend("--issuer-days", "10");
+                run.StartProgram();
+                WaitForNewValue(run, null, 30);
+                run.StopProgram();
+                var blob = Read(run);
+
+                // Another weekday: nothing to do.
+                WriteForWeekday(run, blob, 1);
+                run.StartProgram();
+                run.WaitFor(() => run.Lines("Applet provisioning/reprovisioning not needed") == 1, 30);
+                run.StopProgram();
+                Assert.Equal(1, run.Lines("Server certificate expired or expiring"));
+
+                // Its weekday, with the file last written the day before: provisioned again.
+                WriteForWeekday(run, blob, 0);
+                run.StartProgram();
+                WaitForNewValue(run, blob.Value, 30);
+                Assert.Equal(1, run.Lines("Applet has not been provisioned today, reprovisioning is allowed"));
+            }
+        }
+
+        private static void WriteForWeekday(ProvisioningRun run, AppletProvisioner.AppletProviderData blob, int daysFromToday)
+        {
+            blob.DeviceInfo = (((int) DateTime.Now.DayOfWeek + daysFromToday) % 7).ToString("X2") + "000000";
+            File.WriteAllText(run.AppletBlob, new JavaScriptSerializer().Serialize(blob));
+            File.SetLastWriteTime(run.AppletBlob, DateTime.Now.AddDays(-1));
+        }
+
         [Fact]
         public void BlobDeletedOrRenamedWhileRunningIsProvisionedAgain()
         {

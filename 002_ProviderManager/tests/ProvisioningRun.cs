@@ -37,10 +37,10 @@ namespace ProviderManager.Tests
             this.WaitFor(() => this.BackendLines("backend listening") == 1, 30);
         }
 
-        public void StopBackend()
+        public void StopProgram()
         {
-            this._backend.Kill();
-            this._backend.WaitForExit();
+            this._program.Kill();
+            this._program.WaitForExit();
         }
 
         public void StartProgram()
