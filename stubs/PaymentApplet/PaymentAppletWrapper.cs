@@ -55,8 +55,8 @@ namespace ProviderManager
 
         public static byte[] ProcessS2GetM3(IntPtr handle, byte[] s2)
         {
-            using (var sha = SHA256.Create())
-                return sha.ComputeHash(Sessions[handle].Concat(s2).ToArray());
+            var data = Sessions[handle].Concat(s2).ToArray();
+            return Digest(data, data.Length);
         }
 
         /// <summary>
