@@ -113,7 +113,7 @@ namespace ProviderManager
     }
 
     /// <summary>
-    /// Returns true only when a cache is loaded, not empty, and the last blob checked is valid. A
+    /// Returns true only when a cache is loaded, not empty, and every blob is valid. A
     /// missing cache starts re-provisioning and returns false.
     /// </summary>
     public bool IsProvisioned()
@@ -131,14 +131,14 @@ namespace ProviderManager
         {
             m_Log.Debug("Checking to see if SgxBlob Certificate has expired.");
             bool sgxBlobcertificateHasExpired = false;
-            // Re-provisioning can be started once for each expired blob, and only the last blob's
-            // result sets the return value.
+            // The first blob near expiry starts re-provisioning once and ends the check.
             foreach (SgxPersistentStateBlob blob in m_SgxBlobStore.SgxBlobList)
             {
                 sgxBlobcertificateHasExpired = hasCertificateExpired(blob, SGX_BLOB_EXPIRATION_THRESHOLD_DAYS);
                 if (sgxBlobcertificateHasExpired)
                 {
                     StartSgxReProvisioningAsync();
+                    break;
                 }
             }
             if (!sgxBlobcertificateHasExpired)
@@ -281,8 +281,12 @@ namespace ProviderManager
                     return false;
                 }
 
-                // The method returns true even when no blob matches, and SgxBlob may then be null.
                 SgxBlob = m_SgxBlobStore.SgxBlobList.FirstOrDefault(x => x.TokenId == providerId);
+                if (SgxBlob == null)
+                {
+                    m_Log.Warn("SgxBlob was NOT found");
+                    return false;
+                }
                 m_Log.Debug("we have the needed SGX-Blob");
                 return true;
             }

@@ -55,15 +55,16 @@ namespace ProviderManager.Tests
         }
 
         [Fact]
-        public void CertificateNearExpiryIsProvisionedAgain()
+        public void CertificateNearExpiryIsProvisionedAgainOnce()
         {
             using (var run = new ProvisioningRun())
             {
-                run.StartBackend("--provider", "bankA=https://a.test", "--sgx-days", "10");
+                Write(run.SgxBlob, Blob("bankA", 6), Blob("bankB", 365));
+                run.StartBackend("--provider", "bankA=https://a.test", "--provider", "bankB=https://b.test");
                 run.StartProgram();
-                run.WaitFor(() => File.Exists(run.SgxBlob), 30);
                 Assert.Contains("SGX provisioned False", run.Status());
-                run.WaitFor(() => run.BackendLines("GET /providers -> 200") == 2, 30);
+                run.WaitFor(() => run.Status().Contains("SGX provisioned True"), 30);
+                Assert.Equal(1, run.BackendLines("GET /providers -> 200"));
             }
         }
 
@@ -99,8 +100,7 @@ namespace ProviderManager.Tests
             Write(ModuleConstants.BlobDirectory + ModuleConstants.SgxBlobFileName, Blob("bankA", 365), Blob("bankB", 365));
             Assert.True(provisioner.LoadSgxProviderBlobFromId("bankB"));
             Assert.Equal("https://bankB.test", provisioner.SgxBlob.Url);
-            provisioner.LoadSgxProviderBlobFromId("bankC");
-            Assert.Null(provisioner.SgxBlob);
+            Assert.False(provisioner.LoadSgxProviderBlobFromId("bankC"));
 
             Assert.True(provisioner.LoadSgxProviderBlobFromWebUrl("https://bankA.test"));
             Assert.Equal("bankA", provisioner.SgxBlob.TokenId);
