@@ -60,8 +60,9 @@ namespace Ita.Wamp
         }
 
         /// <summary>
-        /// A payload the message factory rejects is answered with an invalid_payload error carrying
-        /// request id 0, since no request id could be read from it.
+        /// A payload the message factory rejects, or whose request id, options or details fail to
+        /// convert, is answered with an invalid_payload error carrying request id 0, since no
+        /// request id could be read from it.
         /// </summary>
         private void RouteIncoming(WampMessage<Newtonsoft.Json.Linq.JToken> wampMessage)
         {
@@ -70,7 +71,8 @@ namespace Ita.Wamp
             {
                 message = MessageFactory.CreateMessage(wampMessage);
             }
-            catch (InvalidMessageException e)
+            catch (Exception e) when (e is InvalidMessageException || e is FormatException || e is ArgumentException ||
+                                      e is InvalidCastException || e is OverflowException)
             {
                 this.SendMessage(new MessageError
                 {

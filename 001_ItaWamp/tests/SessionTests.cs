@@ -175,6 +175,9 @@ namespace Ita.Wamp.Tests
             AssertError(this.Send("[48, 5, {}]"), 8, 0, "wamp.error.invalid_payload");
             AssertError(this.Send("[32, 5, {}]"), 8, 0, "wamp.error.invalid_payload");
             AssertError(this.Send("[1, \"realm\", {}]"), 8, 0, "wamp.error.invalid_payload");
+            AssertError(this.Send("[48, \"x\", {}, \"api.add\"]"), 8, 0, "wamp.error.invalid_payload");
+            AssertError(this.Send("[48, 6, [1], \"api.add\"]"), 8, 0, "wamp.error.invalid_payload");
+            AssertError(this.Send("[8, 48, \"x\", {}, \"app.error.failed\"]"), 8, 0, "wamp.error.invalid_payload");
         }
 
         [Fact]
