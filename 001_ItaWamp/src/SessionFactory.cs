@@ -89,7 +89,7 @@ namespace Ita.Wamp
                             .Select(a => ((CallHandlerAttribute) a).Endpoint.ToLowerInvariant().Replace("/", ".")))
                 {
                     // Ensure the endpoint is not already being handled by another handler
-                    if (string.IsNullOrEmpty(endpoint) || this._handlers.Any(h => h.Endpoint == endpoint))
+                    if (string.IsNullOrEmpty(endpoint) || this._handlers.Where(h => h.Type == HandlerTypes.Call).Any(h => h.Endpoint == endpoint))
                         throw new HandlerAlreadyRegisteredException(string.Format("Call handler already registered for endpoint: {0}", endpoint));
 
                     // Store the handler info in the register so they can be called when clients want to call a specific endpoint
