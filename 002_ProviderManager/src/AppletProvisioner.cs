@@ -151,61 +151,71 @@ namespace ProviderManager
         //  Call the provisioning function from this routine every m_timerExpInterval
         private void  AppletProvisioningTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            // A run is already going, so this tick only reschedules and keeps the current
-            // interval.
-            if (m_IsBusyProvisioning)
+            // A check that throws, such as on a cached blob without device info or expiry date,
+            // still restarts the one-shot timer so that the checks go on.
+            try
             {
-                m_AppletProvisioningTimer.Start();      // run this routine once again in m_timerExpInterval
-                m_Log.Debug("Check for applet provisioning progress in " + m_AppletProvisioningTimer.Interval / 1000 + " seconds");
-            }
-            // Not busy.  Is provisioning needed?
-            else if (!ProvisioningNeeded())
-            {
-                m_Log.Debug("Applet provisioning/reprovisioning not needed");
-
-                // The count only grows on ticks that were already at the normal interval; the
-                // first tick after aggressive mode sets the interval and resets the count to 0.
-                if (m_AppletProvisioningTimer.Interval == ProvisioningTimerIntervalNormal)
-                    m_ProvisioningTimerNormalScheduleElapses++;
-                else
+                // A run is already going, so this tick only reschedules and keeps the current
+                // interval.
+                if (m_IsBusyProvisioning)
                 {
-                    m_AppletProvisioningTimer.Interval = ProvisioningTimerIntervalNormal;
+                    m_AppletProvisioningTimer.Start();      // run this routine once again in m_timerExpInterval
+                    m_Log.Debug("Check for applet provisioning progress in " + m_AppletProvisioningTimer.Interval / 1000 + " seconds");
+                }
+                // Not busy.  Is provisioning needed?
+                else if (!ProvisioningNeeded())
+                {
+                    m_Log.Debug("Applet provisioning/reprovisioning not needed");
+
+                    // The count only grows on ticks that were already at the normal interval; the
+                    // first tick after aggressive mode sets the interval and resets the count to 0.
+                    if (m_AppletProvisioningTimer.Interval == ProvisioningTimerIntervalNormal)
+                        m_ProvisioningTimerNormalScheduleElapses++;
+                    else
+                    {
+                        m_AppletProvisioningTimer.Interval = ProvisioningTimerIntervalNormal;
+                        m_ProvisioningTimerNormalScheduleElapses = 0;
+                    }
+
+                    m_AppletProvisioningTimer.Start();      // run this routine once again in m_timerExpInterval
+
+                    // Turn on file watcher if it is off.  These lines need to be here again in case the external pay app re-writes the file.
+                    if (m_AppletBlobFileWatcher.EnableRaisingEvents == false)
+                    {
+                        m_Log.Debug("Applet blob file watcher will be watching from now on..!");
+                        m_AppletBlobFileWatcher.EnableRaisingEvents = true;     // start watching file system for changes
+                    }
+                }
+                else    // Provisioning was needed - either we need/want to provision or re-provision
+                {
+                    // Turn off file watcher to ignore file activities caused by this provisioning code
+                    m_AppletBlobFileWatcher.EnableRaisingEvents = false;
+
+                    // More aggressive checking intervals while provisioning/reprovisioning is still needed
+                    m_AppletProvisioningTimer.Interval = ProvisioningTimerIntervalAggressive;
+                    // Resetting the count here delays the next issuer check to the sixth normal tick
+                    // after recovery.
                     m_ProvisioningTimerNormalScheduleElapses = 0;
-                }
+                    m_AppletProvisioningTimer.Start();    // run this routine once again in m_timerExpInterval
 
-                m_AppletProvisioningTimer.Start();      // run this routine once again in m_timerExpInterval
+                    // Without a network only the aggressive reschedule happens, and the need is
+                    // checked again in 15 seconds.
+                    if (SecurePayOrchestrator.IsNetworkAlive())
+                    {
+                        m_Log.Debug("Start applet provisioning");
 
-                // Turn on file watcher if it is off.  These lines need to be here again in case the external pay app re-writes the file.
-                if (m_AppletBlobFileWatcher.EnableRaisingEvents == false)
-                {
-                    m_Log.Debug("Applet blob file watcher will be watching from now on..!");
-                    m_AppletBlobFileWatcher.EnableRaisingEvents = true;     // start watching file system for changes
+                        StartProvisioningAsync();             
+                    }
+                    else
+                    {
+                        m_Log.Debug("Check for provisioning/reprovisioning in " + m_AppletProvisioningTimer.Interval / 1000 + " seconds");
+                    }
                 }
             }
-            else    // Provisioning was needed - either we need/want to provision or re-provision
+            catch (Exception ex)
             {
-                // Turn off file watcher to ignore file activities caused by this provisioning code
-                m_AppletBlobFileWatcher.EnableRaisingEvents = false;
-
-                // More aggressive checking intervals while provisioning/reprovisioning is still needed
-                m_AppletProvisioningTimer.Interval = ProvisioningTimerIntervalAggressive;
-                // Resetting the count here delays the next issuer check to the sixth normal tick
-                // after recovery.
-                m_ProvisioningTimerNormalScheduleElapses = 0;
-                m_AppletProvisioningTimer.Start();    // run this routine once again in m_timerExpInterval
-
-                // Without a network only the aggressive reschedule happens, and the need is
-                // checked again in 15 seconds.
-                if (SecurePayOrchestrator.IsNetworkAlive())
-                {
-                    m_Log.Debug("Start applet provisioning");
-
-                    StartProvisioningAsync();             
-                }
-                else
-                {
-                    m_Log.Debug("Check for provisioning/reprovisioning in " + m_AppletProvisioningTimer.Interval / 1000 + " seconds");
-                }
+                m_Log.Error("Oops..!", ex);
+                m_AppletProvisioningTimer.Start();
             }
         }
  

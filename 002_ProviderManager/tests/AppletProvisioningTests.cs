@@ -110,6 +110,13 @@ namespace ProviderManager.Tests
                 run.StartProgram();
                 WaitForNewValue(run, blob.Value, 30);
                 Assert.Equal(1, run.Lines("Applet has not been provisioned today, reprovisioning is allowed"));
+                run.StopProgram();
+
+                // Without device info the weekday rule throws; the checks still go on.
+                blob.DeviceInfo = null;
+                File.WriteAllText(run.AppletBlob, new JavaScriptSerializer().Serialize(blob));
+                run.StartProgram();
+                run.WaitFor(() => run.Lines("Applet provisioning/reprovisioning not needed") == 2, 45);
             }
         }
 
