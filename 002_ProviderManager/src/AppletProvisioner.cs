@@ -626,14 +626,15 @@ namespace ProviderManager
                     }
                     m_Log.Debug(string.Format("We got the m4Data from Backend with length : {0} - Proicess this m4Data to get Sealed Provider Data", m4Data.Length));
 
-                    // SealedData is replaced before it is checked; a failed result leaves the
-                    // property null or empty even though the earlier blob may still be cached.
-                    SealedData = PaymentAppletWrapper.ProcessM4ReturnSealedData(appletSessionHandle, m4Data);
-                    if (SealedData == null || SealedData.Length == 0)
+                    // SealedData is replaced only once the result is checked, so a failed result
+                    // keeps the sealed data of the blob that may still be cached.
+                    var sealedData = PaymentAppletWrapper.ProcessM4ReturnSealedData(appletSessionHandle, m4Data);
+                    if (sealedData == null || sealedData.Length == 0)
                     {
                         m_Log.Error("PaymentAppletWrapper FAILED to get SealedData");
                         return;
                     }
+                    SealedData = sealedData;
 
                     m_Log.Debug("We got the SealedData. Woohoo!");
                         AppletProviderData prvData = new AppletProviderData();
