@@ -406,6 +406,9 @@ namespace ProviderManager
                 m_Log.Warn("Applet certificate expired at " + AppletBlob.CertExpInfo + ", kicking off re-provisioning");
 
                 reprovisionNeeded = true;
+                // The timer starts the provisioning, so the deletion below must not reach the file
+                // watcher as well.
+                m_AppletBlobFileWatcher.EnableRaisingEvents = false;     // stop watching file system for changes
                 // Delete the file to clear all the date in ISA in the future. If this deletion fails, 
                 // then at least this method is broken because this method is not handling the exception conditions.
                 File.Delete(ModuleConstants.BlobDirectory + ModuleConstants.AppletBlobFileName);
