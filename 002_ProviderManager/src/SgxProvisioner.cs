@@ -59,6 +59,9 @@ namespace ProviderManager
             return;
         }
 
+        // Set before the worker is queued, so calls that arrive before it runs start no other
+        // provisioning.
+        m_IsBusyProvisioning = true;
         Task.Factory.StartNew
     (
         () =>
@@ -66,9 +69,6 @@ namespace ProviderManager
             try
             {
                 m_Log.Debug("Starting Sgx Provisioning");
-                // Set inside the worker, so calls that arrive before it runs can still start
-                // another provisioning.
-                m_IsBusyProvisioning = true;
 
                 m_Log.Debug("Let's start with creating instances for Factor Manager & Sgx Provider.");
 
