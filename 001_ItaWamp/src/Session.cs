@@ -50,9 +50,9 @@ namespace Ita.Wamp
                     break;
                 // Receive an MsgPack message
                 case WampEncoding.MsgPack:
-                    var mspackBinding = new JTokenMsgpackBinding();
-                    var mspackJToken = mspackBinding.Parse(((WampMessageMsgPack)msg).MsgPack);
-                    this.RouteIncoming(mspackJToken);
+                    var msgpackBinding = new JTokenMsgpackBinding();
+                    var msgpackJToken = msgpackBinding.Parse(((WampMessageMsgPack)msg).MsgPack);
+                    this.RouteIncoming(msgpackJToken);
                     break;
                 default:
                     throw new NotSupportedException("Unknown or unsupported message encoding.");
@@ -205,8 +205,8 @@ namespace Ita.Wamp
                 // Process messages for the MsgPack encoding
                 case WampEncoding.MsgPack:
 
-                    var mspackFormatter = new JTokenMsgpackBinding();
-                    base.OnSendMessage(new WampMessageMsgPack {MsgPack = mspackFormatter.Format(message.CreateWampMessage())});
+                    var msgpackFormatter = new JTokenMsgpackBinding();
+                    base.OnSendMessage(new WampMessageMsgPack {MsgPack = msgpackFormatter.Format(message.CreateWampMessage())});
                     break;
             }
         }
