@@ -178,8 +178,8 @@ namespace ProviderManager
 
             // ExpirationDate is the local-time string from GetExpirationDateString, so it is
             // compared with DateTime.Now. A null date from a failed certificate parse throws here.
-            DateTime Temp2 = DateTime.Parse(blob.ExpirationDate);
-            if (DateTime.Now.AddDays(days) > Temp2)
+            DateTime expirationDate = DateTime.Parse(blob.ExpirationDate);
+            if (DateTime.Now.AddDays(days) > expirationDate)
             {
                 m_Log.Warn("The SgxBlob certificate has expired.");
                 certificateHasExpired = true;
@@ -220,8 +220,7 @@ namespace ProviderManager
                     // Each blob's certificate is decoded and its expiry stored on it, so that
                     // expiry checks need no further parsing.
                     blob.CertificateInBytes = Convert.FromBase64String(blob.Certificate);
-                    string ExpirationDateInString = GetExpirationFromCertificate(blob.CertificateInBytes);
-                    blob.ExpirationDate = ExpirationDateInString;
+                    blob.ExpirationDate = GetExpirationFromCertificate(blob.CertificateInBytes);
                 }
                 m_Log.Debug("Serialize the SGX-Blob data before saving");
 
@@ -360,8 +359,7 @@ namespace ProviderManager
         {
             try
             {
-                X509Certificate x509Cert2 = new X509Certificate(data);
-                return x509Cert2.GetExpirationDateString();
+                return new X509Certificate(data).GetExpirationDateString();
             }
             catch (Exception e)
             {
